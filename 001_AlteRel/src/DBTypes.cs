@@ -1,0 +1,5 @@
+public enum DBTypes
+{
+    MariaDB = 0,
+    SQLite = 1,
+}
