@@ -76,7 +76,7 @@ namespace AlteRel
             {
                 // Every failure to parse or derive counts as a wrong password; the caller only
                 // ever sees false.
-                Utils.LogMsg(ProcInfo: nameof(VerifyPassword), LogFile: logfile, Ex: ex);
+                Utils.LogMsg(nameof(VerifyPassword), logfile, ex);
                 return false;
             }
 
