@@ -6,10 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 
-using FD;
-using FD.Conx;
 using PumpSimulator.Models;
-using PumpSimulator.Services;
 using PumpSimulator.Views;
 using ReactiveUI;
 using static System.Net.Mime.MediaTypeNames;

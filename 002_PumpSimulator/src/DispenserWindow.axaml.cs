@@ -50,6 +50,7 @@ namespace PumpSimulator
             btnAcceptCash.Click += BtnAcceptCash_Click;
             rCash.IsCheckedChanged += rCash_CheckedChanged;
             rCredit.IsCheckedChanged += rCredit_CheckedChanged;
+            chkAllowOverrun.IsCheckedChanged += chkAllowOverrun_CheckedChanged;
             btnJumpFinalAmount.Click += BtnJumpFinalAmount_Click;
 
             // Keypad events
