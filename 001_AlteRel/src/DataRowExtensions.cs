@@ -36,7 +36,7 @@ namespace AlteRel
             {
                 if (row.Table.Columns.Contains(property.Name) && row[property.Name] != DBNull.Value)
                 {
-                    property.SetValue(model, Convert.ChangeType(row[property.Name], property.PropertyType));
+                    property.SetValue(model, Convert.ChangeType(row[property.Name], Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
                 }
             }
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace AlteRel
 {
@@ -232,8 +233,8 @@ namespace AlteRel
                 return string.Empty;
             }
 
-            // Split by "INSERT INTO" to get the remaining parts
-            var parts = insertQuery.Split(new[] { "INSERT INTO", "SET" }, StringSplitOptions.RemoveEmptyEntries);
+            // Split at "INSERT INTO" and the first "SET", in any case, to get the remaining parts
+            var parts = new Regex("INSERT INTO|SET", RegexOptions.IgnoreCase).Split(insertQuery, 3).Where(p => p.Length > 0).ToArray();
 
             if (parts.Length < 2)
             {

@@ -1407,8 +1407,8 @@ namespace AlteRel
             catch (XmlException)
             {
             }
-            mStream.Close();
             writer.Close();
+            mStream.Close();
 
             return result;
         }
