@@ -1,0 +1,162 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.ReactiveUI;
+using Avalonia.Threading;
+using AlteRel;
+using PumpSimulator;
+using PumpSimulator.Models;
+using PumpSimulator.ViewModels;
+using PumpSimulator.Views;
+
+[assembly: AvaloniaTestApplication(typeof(Tests.Simulator.TestAppBuilder))]
+
+namespace Tests.Simulator;
+
+public class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>
+/// A MainWindow shown as the program shows it, with a config.xml in the working folder so the
+/// settings dialog closes by itself. Dispose closes it and waits until its ports are free.
+/// </summary>
+public sealed class Sim : IDisposable
+{
+    public static readonly int[] Ports = { 10001, 10002, 10003, 10004, 10005 };
+    public const string ConfigFile = "config.xml";
+
+    public readonly MainWindow Main;
+    private readonly List<Window> opened = new();
+    private readonly IDisposable openedHandler;
+
+    public Sim(int amountdp = 2, int volumedp = 3, int pricedp = 3, bool handleDown = true)
+    {
+        Program.handleDownAuthMode = handleDown;
+        File.WriteAllText(ConfigFile, $"<CONFIG><PORT>Ethernet</PORT><AMOUNTDP>{amountdp}</AMOUNTDP><VOLUMEDP>{volumedp}</VOLUMEDP><PRICEDP>{pricedp}</PRICEDP></CONFIG>");
+        openedHandler = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), OnOpened);
+        Main = new MainWindow { DataContext = new MainWindowViewModel() };
+        Main.Show();
+        PumpUntil(() => Main.dispensers.Count == 16 && Accepts(10001) && Accepts(10005), 15000);
+    }
+
+    private void OnOpened(object sender, RoutedEventArgs e)
+    {
+        if (sender is Window w) opened.Add(w);
+    }
+
+    public IReadOnlyList<Window> Opened => opened;
+
+    public Dispenser Dispenser(int id) => Main.dispensers[id - 1];
+
+    public T Find<T>(string name) where T : Control => Main.FindControl<T>(name);
+
+    public void Click(string button) => Click(Find<Button>(button));
+
+    public static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public void Dispose()
+    {
+        if (Main.IsVisible) Main.Close();
+        Pump(200);
+        PumpUntil(() => Ports.All(p => Utils.isTCPPortAvailable(p)), 10000);
+        File.Delete(ConfigFile);
+        openedHandler.Dispose();
+    }
+
+    /// <summary>
+    /// Keeps the UI thread running (the ports wait for it to show RX and TX) until the condition
+    /// holds; fails after the timeout.
+    /// </summary>
+    public static void PumpUntil(Func<bool> condition, int timeoutMs = 8000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + timeoutMs + " ms");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static void Pump(int ms)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < until)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static T Await<T>(Task<T> task)
+    {
+        PumpUntil(() => task.IsCompleted, 15000);
+        return task.GetAwaiter().GetResult();
+    }
+
+    private static bool Accepts(int port)
+    {
+        try
+        {
+            using var c = new TcpClient();
+            c.Connect(IPAddress.Loopback, port);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// STX, text, ETX and the check digit, as the forecourt controller frames a message.
+    /// </summary>
+    public static string Frame(string text)
+    {
+        string framed = "\x02" + text + "\x03";
+        return framed + (char)Utils.calculateCheckDigit(Encoding.ASCII.GetBytes(framed));
+    }
+
+    /// <summary>
+    /// Sends raw text on a new connection and returns what comes back within the wait (empty when
+    /// nothing does).
+    /// </summary>
+    public static string Exchange(int port, string raw, int waitMs = 1500) => Await(Task.Run(() =>
+    {
+        using var client = new TcpClient();
+        client.Connect(IPAddress.Loopback, port);
+        NetworkStream s = client.GetStream();
+        s.ReadTimeout = waitMs;
+        byte[] data = Encoding.ASCII.GetBytes(raw);
+        s.Write(data, 0, data.Length);
+        var buf = new byte[4096];
+        try
+        {
+            int n = s.Read(buf, 0, buf.Length);
+            return Encoding.ASCII.GetString(buf, 0, n);
+        }
+        catch (IOException)
+        {
+            return string.Empty;
+        }
+    }));
+
+    public static string Data(string text) => Exchange(10001, Frame(text));
+
+    public static string Command(string text) => Exchange(10005, text);
+
+    public const string ACK = "\x06";
+    public const string NAK = "\x15";
+
+    /// <summary>
+    /// ACK and the framed payload, as the data port answers a request for information.
+    /// </summary>
+    public static string Reply(string payload) => ACK + Frame(payload);
+}
