@@ -88,7 +88,8 @@ namespace PumpSimulator
 
         private void BtnAcceptCash_Click(object sender, RoutedEventArgs e)
         {
-
+            isKeyEntryEnabled = true;
+            SetReaderDisplayPrompt("Enter Cash Amount");
         }
 
         private void EnableKeypad(bool isEnabled)
@@ -136,6 +137,7 @@ namespace PumpSimulator
                         LastKeypadEntry = CurrentKeypadEntry;
                         CurrentKeypadEntry = "";
                         isKeyEntryEnabled = false;
+                        SetReaderDisplayPrompt(LastKeypadEntry);
                     }
                     break;
                 default:
@@ -283,7 +285,10 @@ namespace PumpSimulator
         {
             if (dispenser?.saleinprocess == true && rCash.IsChecked == true)
             {
+                return;
             }
+            if (dispenser != null && rCash.IsChecked == true)
+                dispenser.selectedmop = 2;
         }
 
         private void chkAllowOverrun_CheckedChanged(object? sender, EventArgs e)
@@ -298,12 +303,16 @@ namespace PumpSimulator
         {
             if (dispenser?.saleinprocess == true && rCredit.IsChecked == true)
             {
+                return;
             }
+            if (dispenser != null && rCredit.IsChecked == true)
+                dispenser.selectedmop = 1;
         }
 
         private void H0_IsCheckedChanged(object? sender, RoutedEventArgs e)
         {
-            if (sender is not RadioButton rb || string.IsNullOrEmpty(rb.Name))
+            // The button that was unchecked raises this too; only the checked one counts.
+            if (sender is not RadioButton rb || string.IsNullOrEmpty(rb.Name) || rb.IsChecked != true)
                 return;
 
             // Hose number comes from the radio button's name after its first character, so "h3"
@@ -313,7 +322,10 @@ namespace PumpSimulator
             // Hose 0 (nozzle down) may be selected at any time
             if (dispenser?.saleinprocess == true && num != 0)
             {
+                return;
             }
+            if (dispenser != null)
+                dispenser.selectedhose = num;
         }
 
         private void Slider_ValueChanged1(object? sender, Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)

@@ -80,8 +80,7 @@ public sealed class Sim : IDisposable
         while (!condition())
         {
             if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + timeoutMs + " ms");
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
+            RunDispatcher(10);
         }
     }
 
@@ -90,9 +89,17 @@ public sealed class Sim : IDisposable
         var until = DateTime.UtcNow.AddMilliseconds(ms);
         while (DateTime.UtcNow < until)
         {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(10);
+            RunDispatcher(10);
         }
+    }
+
+    /// <summary>
+    /// A short run of the dispatcher's loop: its jobs and its timers (the windows' refresh).
+    /// </summary>
+    private static void RunDispatcher(int ms)
+    {
+        using var cts = new CancellationTokenSource(ms);
+        Dispatcher.UIThread.MainLoop(cts.Token);
     }
 
     public static T Await<T>(Task<T> task)
