@@ -475,7 +475,8 @@ where T : Control
         }
         private void UpdateReaderTextBox()
         {
-          lblReaderDisplay.Content = ReaderDisplayMsg;
+          // The reader's receive thread calls this too; the label is changed on the UI thread.
+          Dispatcher.UIThread.Invoke(() => lblReaderDisplay.Content = ReaderDisplayMsg);
         }
         private void btnSwipeCard_Click(object? sender, EventArgs e)
         {

@@ -17,12 +17,12 @@ public sealed class DispenserWindowHarness : IDisposable
     public readonly DispenserWindow Window;
     public readonly Dispenser Dispenser;
 
-    public DispenserWindowHarness()
+    public DispenserWindowHarness(int id = 1)
     {
-        Sim.Click("btnP1");
+        Sim.Click("btnP" + id);
         Pump(100);
         Window = Sim.Opened.OfType<DispenserWindow>().Single();
-        Dispenser = Sim.Dispenser(1);
+        Dispenser = Sim.Dispenser(id);
         Assert.Equal(ACK, Data("J011 003000002900"));
     }
 
