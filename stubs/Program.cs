@@ -14,9 +14,12 @@ public static class Program
                 return PosStandIn.Run(rest);
             case "conexxus":
                 return ConexxusHost.Run(rest);
+            case "lantronix":
+                return LantronixDevice.Run(rest);
             default:
                 Console.Error.WriteLine("usage: stubs pos [--serial PORT] MESSAGE...");
                 Console.Error.WriteLine("       stubs conexxus");
+                Console.Error.WriteLine("       stubs lantronix [bind] [address] [mask] [gateway] [name]");
                 return 2;
         }
     }

@@ -58,7 +58,7 @@ namespace AlteRel.Lantronix
         }
 
         /// <summary>
-        /// Always produces 128 bytes: 4+1+1+1+1+4+4+96+8. Strings are truncated or zero-padded to
+        /// Always produces 120 bytes: 4+1+1+1+1+4+4+96+8. Strings are truncated or zero-padded to
         /// their field width.
         /// </summary>
         public static byte[] BuildPayload(IPAddress ip, byte reserved, byte flag, byte hostBits,

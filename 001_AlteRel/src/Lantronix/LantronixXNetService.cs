@@ -176,7 +176,7 @@ namespace AlteRel.Lantronix
             if (r4 == null)
                 throw new InvalidOperationException("No reply to E7 (expected D7) from selected device.");
 
-            // The payload should be the 128-byte layout from LantronixConfig0Record.ToPayload.
+            // The payload should be the 120-byte layout from LantronixConfig0Record.ToPayload.
             var r5 = await _client.ExchangeAsync(
                 localIp,
                 deviceIp,
