@@ -77,7 +77,8 @@ public class DataPortTests
         PumpUntil(() => d.currentvolume >= 0.3m);
 
         Assert.Equal(ACK, Data("C01"));
-        decimal paused = d.currentvolume;
+        decimal paused;
+        lock (d) paused = d.currentvolume;
         Pump(300);
         Assert.Equal(paused, d.currentvolume);
         Assert.Equal(Reply("00E1" + Idle(15)), Data("FE"));

@@ -126,8 +126,11 @@ public class DispenserTests : IDisposable
 
         d.selectedflowrate = 50;
         Wait(() => d.currentvolume >= 0.15m);
-        Assert.Equal(0m, d.currentvolume % 0.05m);
-        Assert.Equal(Math.Round(d.currentvolume * 2.000m, 2), d.currentamount);
+        lock (d)
+        {
+            Assert.Equal(0m, d.currentvolume % 0.05m);
+            Assert.Equal(Math.Round(d.currentvolume * 2.000m, 2), d.currentamount);
+        }
     }
 
     [Fact]
@@ -137,8 +140,12 @@ public class DispenserTests : IDisposable
         Assert.False(d.ResumeDispenser());
         Sale(0m, 0m);
 
-        Assert.True(d.StopDispenser());
-        decimal held = d.currentvolume;
+        decimal held;
+        lock (d)
+        {
+            Assert.True(d.StopDispenser());
+            held = d.currentvolume;
+        }
         Assert.Equal("E1", d.getStatusBytes());
         Thread.Sleep(300);
         Assert.Equal(held, d.currentvolume);

@@ -55,7 +55,7 @@ public class LoggingPortTests
         Assert.Equal(string.Empty, Exchange(10002, "CTL-2", 300));
         Assert.Equal(string.Empty, Exchange(10004, "DIAG-4", 300));
 
-        PumpUntil(() => File.Exists("P10002.txt") && File.Exists("P10004.txt"));
+        PumpUntil(() => File.Exists("P10002.txt") && File.Exists("P10004.txt") && File.ReadAllText("configport.txt").Contains("T-> ACK"));
         Assert.StartsWith("R-> CFG-1 ", File.ReadAllLines("configport.txt")[0]);
         Assert.StartsWith("T-> ACK ", File.ReadAllLines("configport.txt")[1]);
         Assert.StartsWith("R-> CTL-2 ", File.ReadAllText("P10002.txt"));

@@ -63,6 +63,8 @@ public sealed class Sim : IDisposable
 
     public void Dispose()
     {
+        foreach (TcpClient c in connections.Values) c.Dispose();
+        connections.Clear();
         if (Main.IsVisible) Main.Close();
         Pump(200);
         PumpUntil(() => Ports.All(p => Utils.isTCPPortAvailable(p)), 10000);
@@ -139,6 +141,11 @@ public sealed class Sim : IDisposable
     {
         using var client = new TcpClient();
         client.Connect(IPAddress.Loopback, port);
+        return Transfer(client, raw, waitMs);
+    }));
+
+    private static string Transfer(TcpClient client, string raw, int waitMs)
+    {
         NetworkStream s = client.GetStream();
         s.ReadTimeout = waitMs;
         byte[] data = Encoding.ASCII.GetBytes(raw);
@@ -153,11 +160,28 @@ public sealed class Sim : IDisposable
         {
             return string.Empty;
         }
+    }
+
+    /// <summary>
+    /// One connection a port for the life of the simulator, as a host keeps it: the port then
+    /// answers and shows each message in turn.
+    /// </summary>
+    private static readonly Dictionary<int, TcpClient> connections = new();
+
+    private static string Send(int port, string raw) => Await(Task.Run(() =>
+    {
+        if (!connections.TryGetValue(port, out TcpClient client))
+        {
+            client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            connections[port] = client;
+        }
+        return Transfer(client, raw, 1500);
     }));
 
-    public static string Data(string text) => Exchange(10001, Frame(text));
+    public static string Data(string text) => Send(10001, Frame(text));
 
-    public static string Command(string text) => Exchange(10005, text);
+    public static string Command(string text) => Send(10005, text);
 
     public const string ACK = "\x06";
     public const string NAK = "\x15";

@@ -203,39 +203,41 @@ namespace PumpSimulator.Models
                     return;
                 }
 
+                // The new amount and volume are worked out first and set once, so a reader that
+                // does not lock never sees a value past the limit.
+                decimal volume = currentvolume + 0.1m * selectedflowrate / 100m;
+                decimal amount = Math.Round(volume * currenttransactionprice, amountdecimals);
                 if (jumptofinal)
                 {
                     jumptofinal = false;
+                    volume = currentvolume;
+                    amount = currentamount;
                     if (authorizedamount > 0 && currenttransactionprice > 0)
                     {
-                        currentamount = authorizedamount;
-                        currentvolume = Math.Round(currentamount / currenttransactionprice, volumedecimals);
+                        amount = authorizedamount;
+                        volume = Math.Round(amount / currenttransactionprice, volumedecimals);
                     }
-                    if (authorizedvolume > 0 && (authorizedamount <= 0 || currentvolume > authorizedvolume))
+                    if (authorizedvolume > 0 && (authorizedamount <= 0 || volume > authorizedvolume))
                     {
-                        currentvolume = authorizedvolume;
-                        currentamount = Math.Round(currentvolume * currenttransactionprice, amountdecimals);
+                        volume = authorizedvolume;
+                        amount = Math.Round(volume * currenttransactionprice, amountdecimals);
                     }
-                    return;
                 }
-
-                currentvolume += 0.1m * selectedflowrate / 100m;
-                currentamount = Math.Round(currentvolume * currenttransactionprice, amountdecimals);
-
-                if (allowoverrun)
+                else if (!allowoverrun)
                 {
-                    return;
+                    if (authorizedamount > 0 && amount >= authorizedamount && currenttransactionprice > 0)
+                    {
+                        amount = authorizedamount;
+                        volume = Math.Round(amount / currenttransactionprice, volumedecimals);
+                    }
+                    if (authorizedvolume > 0 && volume >= authorizedvolume)
+                    {
+                        volume = authorizedvolume;
+                        amount = Math.Round(volume * currenttransactionprice, amountdecimals);
+                    }
                 }
-                if (authorizedamount > 0 && currentamount >= authorizedamount && currenttransactionprice > 0)
-                {
-                    currentamount = authorizedamount;
-                    currentvolume = Math.Round(currentamount / currenttransactionprice, volumedecimals);
-                }
-                if (authorizedvolume > 0 && currentvolume >= authorizedvolume)
-                {
-                    currentvolume = authorizedvolume;
-                    currentamount = Math.Round(currentvolume * currenttransactionprice, amountdecimals);
-                }
+                currentvolume = volume;
+                currentamount = amount;
             }
         }
 
