@@ -204,33 +204,20 @@ namespace PumpSimulator.Models
                 }
 
                 // The new amount and volume are worked out first and set once, so a reader that
-                // does not lock never sees a value past the limit.
+                // does not lock never sees a value past the limit. Jump to final takes the sale to
+                // its limit at once, overrun or not.
+                bool jump = jumptofinal;
+                jumptofinal = false;
                 decimal volume = currentvolume + 0.1m * selectedflowrate / 100m;
                 decimal amount = Math.Round(volume * currenttransactionprice, amountdecimals);
-                if (jumptofinal)
+                if (jump || !allowoverrun)
                 {
-                    jumptofinal = false;
-                    volume = currentvolume;
-                    amount = currentamount;
-                    if (authorizedamount > 0 && currenttransactionprice > 0)
+                    if (authorizedamount > 0 && currenttransactionprice > 0 && (jump || amount >= authorizedamount))
                     {
                         amount = authorizedamount;
                         volume = Math.Round(amount / currenttransactionprice, volumedecimals);
                     }
-                    if (authorizedvolume > 0 && (authorizedamount <= 0 || volume > authorizedvolume))
-                    {
-                        volume = authorizedvolume;
-                        amount = Math.Round(volume * currenttransactionprice, amountdecimals);
-                    }
-                }
-                else if (!allowoverrun)
-                {
-                    if (authorizedamount > 0 && amount >= authorizedamount && currenttransactionprice > 0)
-                    {
-                        amount = authorizedamount;
-                        volume = Math.Round(amount / currenttransactionprice, volumedecimals);
-                    }
-                    if (authorizedvolume > 0 && volume >= authorizedvolume)
+                    if (authorizedvolume > 0 && (volume >= authorizedvolume || (jump && authorizedamount <= 0)))
                     {
                         volume = authorizedvolume;
                         amount = Math.Round(volume * currenttransactionprice, amountdecimals);
