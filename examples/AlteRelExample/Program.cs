@@ -21,10 +21,11 @@ Console.WriteLine($"selected user:    id={user.id} name={user.name} verifies={Pa
 
 // 3. A log line, written by the queue thread under Utils.LOG_DIRECTORY_NAME.
 string logFile = Path.Combine(Utils.LOG_DIRECTORY_NAME, "example.log");
-Utils.LogMsg($"example ran for user {user.name}", "example.log");
-for (int i = 0; i < 50 && !(File.Exists(logFile) && File.ReadAllText(logFile).Contains(user.name)); i++)
+string run = Guid.NewGuid().ToString("N").Substring(0, 8);
+Utils.LogMsg($"example run {run} for user {user.name}", "example.log");
+for (int i = 0; i < 50 && !(File.Exists(logFile) && File.ReadAllText(logFile).Contains(run)); i++)
     await Task.Delay(20);
-Console.WriteLine($"log line:         {File.ReadLines(logFile).Last()}");
+Console.WriteLine($"log line:         {File.ReadLines(logFile).Last(l => l.Contains(run))}");
 Console.WriteLine($"log file:         {logFile}");
 
 File.Delete(dbFile);
