@@ -106,12 +106,14 @@ public sealed class ConexxusHost : IDisposable
             lock (terminals) terminals.Add(ssl);
             try
             {
+                // The terminal closing its end ends the loop with EndOfStreamException, an IOException.
                 var header = new byte[4];
-                while (ReadExactly(ssl, header))
+                while (true)
                 {
+                    ssl.ReadExactly(header);
                     int length = (header[0] << 24) | (header[1] << 16) | (header[2] << 8) | header[3];
                     var payload = new byte[length];
-                    if (!ReadExactly(ssl, payload)) break;
+                    ssl.ReadExactly(payload);
                     string frame = Encoding.Latin1.GetString(payload);
                     lock (frames) frames.Add(frame);
                     FrameReceived?.Invoke(frame);
@@ -125,18 +127,6 @@ public sealed class ConexxusHost : IDisposable
                 lock (terminals) terminals.Remove(ssl);
             }
         }
-    }
-
-    private static bool ReadExactly(Stream s, byte[] buffer)
-    {
-        int got = 0;
-        while (got < buffer.Length)
-        {
-            int n = s.Read(buffer, got, buffer.Length - got);
-            if (n == 0) return false;
-            got += n;
-        }
-        return true;
     }
 
     /// <summary>

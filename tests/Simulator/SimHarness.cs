@@ -127,11 +127,7 @@ public sealed class Sim : IDisposable
     /// <summary>
     /// STX, text, ETX and the check digit, as the forecourt controller frames a message.
     /// </summary>
-    public static string Frame(string text)
-    {
-        string framed = "\x02" + text + "\x03";
-        return framed + (char)Utils.calculateCheckDigit(Encoding.ASCII.GetBytes(framed));
-    }
+    public static string Frame(string text) => Encoding.ASCII.GetString(Stubs.PosStandIn.Frame(text));
 
     /// <summary>
     /// Sends raw text on a new connection and returns what comes back within the wait (empty when
