@@ -233,8 +233,8 @@ namespace AlteRel
                 return string.Empty;
             }
 
-            // Split at "INSERT INTO" and the first "SET", in any case, to get the remaining parts
-            var parts = new Regex("INSERT INTO|SET", RegexOptions.IgnoreCase).Split(insertQuery, 3).Where(p => p.Length > 0).ToArray();
+            // Split at the whole words "INSERT INTO" and the first "SET", in any case, to get the remaining parts
+            var parts = new Regex(@"\bINSERT INTO\b|\bSET\b", RegexOptions.IgnoreCase).Split(insertQuery, 3).Where(p => p.Length > 0).ToArray();
 
             if (parts.Length < 2)
             {

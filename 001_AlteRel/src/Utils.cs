@@ -579,7 +579,7 @@ namespace AlteRel
                     string to = full + ".bak" + (i + 1);
                     if (File.Exists(from))
                     {
-                        if (i == 5 && File.Exists(from)) File.Delete(from);
+                        if (i == 5) { File.Delete(from); continue; }
                         else if (File.Exists(to)) File.Delete(to);
                         File.Move(from, to);
                     }
@@ -1417,7 +1417,7 @@ namespace AlteRel
             string RetVal = unescaped.Replace("&", "&amp;")
                 .Replace("<", "&lt;")
                 .Replace(">", "&gt;")
-                .Replace("&#34;", "&quot;")
+                .Replace("\"", "&quot;")
                 .Replace("'", "&apos;");
             return (RetVal);
         }
@@ -1426,7 +1426,7 @@ namespace AlteRel
             string RetVal = escaped.Replace("&amp;", "&")
                 .Replace("&lt;", "<")
                 .Replace("&gt;", ">")
-                .Replace("&quot;", "&#34;")
+                .Replace("&quot;", "\"")
                 .Replace("&apos;", "'");
             return (RetVal);
         }
@@ -1576,7 +1576,7 @@ namespace AlteRel
                                 using (CryptoStream cryptoStream = new(memStream, decryptor, CryptoStreamMode.Read))
                                 {
                                     byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-                                    var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                    var decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, throwOnEndOfStream: false);
                                     memStream.Close();
                                     cryptoStream.Close();
                                     return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount).TrimEnd('\0');

@@ -63,6 +63,7 @@ public class DataUtilsTests
     {
         Assert.Equal("INSERT INTO t (a, b) VALUES (1, 'x');", DataUtils.ConvertInsertSetToValues("INSERT INTO t SET a=1, b='x'"));
         Assert.Equal("INSERT INTO `t` (`id`, `name`) VALUES (7, 'pump');", DataUtils.ConvertInsertSetToValues("insert into `t` set `id`=7,`name`='pump'"));
+        Assert.Equal("INSERT INTO `settings` (`k`) VALUES ('v');", DataUtils.ConvertInsertSetToValues("insert into `settings` set `k`='v'"));
         Assert.Equal(string.Empty, DataUtils.ConvertInsertSetToValues("update t set a=1"));
         Assert.Equal(string.Empty, DataUtils.ConvertInsertSetToValues("INSERT INTO t SET a"));
         Assert.Equal("insert into `t` set `a`=1 ON DUPLICATE KEY UPDATE `a`=1", DataUtils.AddOnDuplicateKey("insert into `t` set `a`=1"));

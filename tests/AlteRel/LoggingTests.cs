@@ -56,13 +56,16 @@ public class LoggingTests
     public void WriteMessageToLog_rotates_a_file_past_its_size_limit()
     {
         string file = "test-rotate-" + Guid.NewGuid().ToString("N") + ".log";
-        Utils.WriteMessageToLog("first", file, MaxFileSizeInMB: 0);
-        Utils.WriteMessageToLog("second", file, MaxFileSizeInMB: 0);
+        for (int i = 1; i <= 7; i++)
+            Utils.WriteMessageToLog("w" + i, file, MaxFileSizeInMB: 0);
 
-        Assert.Contains("first", File.ReadAllText(LogPath(file) + ".bak1"));
+        // keeps five backups: the log holds w7, .bak1 to .bak5 hold w6 to w2
         string current = File.ReadAllText(LogPath(file));
-        Assert.Contains("second", current);
-        Assert.DoesNotContain("first", current);
+        Assert.Contains("w7", current);
+        Assert.DoesNotContain("w6", current);
+        for (int n = 1; n <= 5; n++)
+            Assert.Contains("w" + (7 - n), File.ReadAllText(LogPath(file) + ".bak" + n));
+        Assert.False(File.Exists(LogPath(file) + ".bak6"));
     }
 
     [Fact]

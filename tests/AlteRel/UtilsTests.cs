@@ -174,6 +174,8 @@ public class XmlTests
     {
         Assert.Equal("a &lt;b&gt; &amp; &apos;c&apos;", Utils.XmlEscape("a <b> & 'c'"));
         Assert.Equal("a <b> & 'c'", Utils.XmlUnescape("a &lt;b&gt; &amp; &apos;c&apos;"));
+        Assert.Equal("say &quot;hi&quot;", Utils.XmlEscape("say \"hi\""));
+        Assert.Equal("\"hi\"", Utils.XmlUnescape("&quot;hi&quot;"));
     }
 
     [Fact]
@@ -198,6 +200,10 @@ public class CryptoTests
         Assert.NotEqual(Utils.Encrypt(plain, "phrase-1"), cipher);
         Assert.Equal(plain, Utils.Decrypt(cipher, "phrase-1"));
         Assert.NotEqual(plain, Utils.Decrypt(cipher, "phrase-2"));
+        Assert.Equal(new string('é', 15), Utils.Decrypt(Utils.Encrypt(new string('é', 15), "pump-key"), "pump-key"));
+        // made once by Encrypt("card 4761 " + 30 'x', "phrase-1"); under phrase-2 its padding check fails
+        const string fixedCipher = "BvrTMJJ16kr4xe5ONs2DeOaCxnZiwlzKjqTxBkgI06Hcl8eyA8Lw1VRrr048P3U/sMG4oVwet/Y1bA+n6APM4cOWa7N/w0+qUohzOJuCSiLOnofMTwu/RLHBoOqDIuEJNmvm1twqC0mxl+99Y7fgNQ==";
+        Assert.Equal(string.Empty, Utils.Decrypt(fixedCipher, "phrase-2"));
         Assert.Equal(string.Empty, Utils.Decrypt("not base64!", "phrase-1"));
         Assert.Equal(32, Utils.DeriveKey("phrase-1").Length);
     }
