@@ -42,8 +42,9 @@ namespace AlteRel
 
                 return rows.ToList();
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogAndPrintMsg("LoadData", logfile, ex);
                 return null;
             }
         }
@@ -73,8 +74,9 @@ namespace AlteRel
 
                 return rows.ToList();
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogAndPrintMsg("LoadData", logfile, ex);
                 return null;
             }
         }
@@ -102,8 +104,9 @@ namespace AlteRel
 
                 return await connection.ExecuteScalarAsync(sql);
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogAndPrintMsg("ExecuteScalarSQL", logfile, ex);
                 return null;
             }
         }
@@ -156,8 +159,9 @@ namespace AlteRel
          
                 return null;
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogAndPrintMsg("FillDataTable", logfile, ex);
                 return null;
             }
         }
@@ -202,8 +206,9 @@ namespace AlteRel
                 
                 return await connection.ExecuteAsync(sql, parameters);
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogAndPrintMsg("ExecuteSQL", logfile, ex);
                 return 0;
             }
             finally
@@ -224,7 +229,7 @@ namespace AlteRel
 
             try
             {
-                IDbConnection connection = dbType switch
+                using IDbConnection connection = dbType switch
                 {
                     DBTypes.MariaDB => new MySqlConnection(connectionString),
                     DBTypes.SQLite => new SqliteConnection(connectionString),
@@ -297,7 +302,7 @@ namespace AlteRel
 
                             if (sql.uidparam != null)
                             {
-                                var lastInsertId = await ((SqliteConnection)connection).ExecuteScalarAsync<long>("SELECT LAST_INSERT_ROWID()");
+                                var lastInsertId = await ((SqliteConnection)connection).ExecuteScalarAsync<long>("SELECT LAST_INSERT_ROWID()", transaction: transaction);
                                 sql.LastInsertedId = lastInsertId;
                             }
                         }

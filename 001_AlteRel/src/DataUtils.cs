@@ -9,6 +9,7 @@ namespace AlteRel
 {
     public static class DataUtils
     {
+        private static string logfile = "datautils.log";
 
         public static string FMySQLDate(DateTime? dt)
         {
@@ -82,7 +83,7 @@ namespace AlteRel
                     List<string> ignorelist = new List<string>();
                     if (ignoredcolumns != null)
                     {
-                        ignorelist = ignoredcolumns.Where(stringToCheck => stringToCheck.Contains(c.ColumnName)).ToList();
+                        ignorelist = ignoredcolumns.Where(stringToCheck => stringToCheck.Equals(c.ColumnName)).ToList();
                     }
 
                     if (ignorelist.Count == 0)
@@ -123,7 +124,7 @@ namespace AlteRel
                         }
                         else
                         {
-                            retval += $"{c.ColumnName}={input[y]},";
+                            retval += FormattableString.Invariant($"{c.ColumnName}={input[y]},");
                         }
                     }
                     y++;
@@ -138,8 +139,9 @@ namespace AlteRel
 
                 return retval;
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogMsg("BuildUpdateQuery", logfile, ex);
                 return String.Empty;
             }
         }
@@ -208,7 +210,7 @@ namespace AlteRel
                         }
                         else
                         {
-                            retval += $"`{c.ColumnName}`={input[y]},";
+                            retval += FormattableString.Invariant($"`{c.ColumnName}`={input[y]},");
                         }
                     }
                     y++;
@@ -218,8 +220,9 @@ namespace AlteRel
 
                 return retval;
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogMsg("BuildInsertQuery", logfile, ex);
                 return String.Empty;
             }
         }
@@ -318,7 +321,7 @@ namespace AlteRel
             {
                 if (sql.Length > 0)
                 {
-                    int setindex = sql.IndexOf("set");
+                    int setindex = Regex.Match(sql, @"\bset\b", RegexOptions.IgnoreCase).Index;
                     string retval = sql + " ON DUPLICATE KEY UPDATE " + sql.Substring(setindex + 3).Trim();
                     return retval;   //return insert into table set name = @somevalue, id = @anothervalue ON DUPLICATE KEY UPDATE name = @somevalue, id = @anothervalue;  
                 }

@@ -1108,7 +1108,7 @@ namespace AlteRel
                 else
                     valueFloat = sign * (1.0 + (mantissa / HEX32_MANTISSA_CONSTANT)) * Math.Pow(2, exponent);
 
-                result = valueFloat.ToString();
+                result = valueFloat.ToString("0.############################");
             }
             return ParseDecimal(result);
         }
@@ -1160,7 +1160,7 @@ namespace AlteRel
             try
             {
                 string checkSum = string.Empty;
-                using (FileStream fileStream = new FileInfo(filepath).Open(FileMode.Open))
+                using (FileStream fileStream = new FileInfo(filepath).Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     try
                     {
@@ -1383,7 +1383,7 @@ namespace AlteRel
         public static int GetHexVal(char hex)
         {
             int val = (int)hex;
-            return val - (val < 58 ? 48 : 55);
+            return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
         }
 
         public static string PrintXML(string xml)
@@ -1617,7 +1617,7 @@ namespace AlteRel
             try
             {
                 XDocument doc = XDocument.Parse(xml);
-                Guid guid = default(Guid);
+                Guid guid = Guid.NewGuid();
 
                 // Encrypt TrackData attributes
                 foreach (var tracksElement in doc.Descendants(XName.Get("Tracks", "http://tempuri.org/TerminalCommands.xsd")))

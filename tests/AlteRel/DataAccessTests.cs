@@ -111,7 +111,11 @@ public class DataAccessTests : IDisposable
         Assert.Null(await DataAccess.QuerySingleAsync<Item>("select 1", null, ""));
 
         string cs = Conn(DBTypes.SQLite);
-        Assert.Equal(0, await DataAccess.ExecuteSQL("insert into nowhere values (1)", cs, null, DBTypes.SQLite));
+        string missing = "nowhere_" + Guid.NewGuid().ToString("N");
+        Assert.Equal(0, await DataAccess.ExecuteSQL($"insert into {missing} values (1)", cs, null, DBTypes.SQLite));
+        // The failure is logged, not lost.
+        string log = Path.Combine(Utils.LOG_DIRECTORY_NAME, "dataaccess.log");
+        Assert.True(TestSupport.WaitUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("no such table: " + missing)));
         Assert.Null(await DataAccess.LoadData<Item>("select * from nowhere", cs, DBTypes.SQLite));
         Assert.Null(await DataAccess.FillDataTable("select * from nowhere", cs));
     }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using AlteRel;
 using Xunit;
 
@@ -56,6 +57,9 @@ public class DataUtilsTests
             DataUtils.BuildUpdateQuery(SampleRow(), "t", whereclause: "id=7"));
         Assert.Equal("update `t` set name='pump'",
             DataUtils.BuildUpdateQuery(SampleRow(), "t", new List<string> { "id", "pwd", "note", "at" }));
+        // "data" holds the letters of "at", which is still set.
+        Assert.Equal("update `t` set id=7,name='pump',at='2024-01-02 03:04:05'",
+            DataUtils.BuildUpdateQuery(SampleRow(), "t", new List<string> { "pwd", "note", "data" }));
     }
 
     [Fact]
@@ -68,6 +72,27 @@ public class DataUtilsTests
         Assert.Equal(string.Empty, DataUtils.ConvertInsertSetToValues("INSERT INTO t SET a"));
         Assert.Equal("insert into `t` set `a`=1 ON DUPLICATE KEY UPDATE `a`=1", DataUtils.AddOnDuplicateKey("insert into `t` set `a`=1"));
         Assert.Equal(string.Empty, DataUtils.AddOnDuplicateKey(""));
+        Assert.Equal("insert into `assets` set `a`=1 ON DUPLICATE KEY UPDATE `a`=1", DataUtils.AddOnDuplicateKey("insert into `assets` set `a`=1"));
+    }
+
+    [Fact]
+    public void Numbers_keep_a_decimal_point_under_a_comma_culture()
+    {
+        var t = new DataTable();
+        t.Columns.Add("price", typeof(decimal));
+        t.Columns.Add("rate", typeof(double));
+        DataRow r = t.Rows.Add(3.459m, 0.5);
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("insert into `t` set `price`=3.459,`rate`=0.5", DataUtils.BuildInsertQuery(r, "t"));
+            Assert.Equal("update `t` set price=3.459,rate=0.5", DataUtils.BuildUpdateQuery(r, "t"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -99,6 +99,12 @@ public class LantronixTests
 
         Assert.True(await new LantronixXNetClient().SetRecordPayloadAsync(Lo, Lo, Lo, LantronixXNetConstants.CmdSetConfig0, 0, payload, 1000, CancellationToken.None));
         Assert.Equal((IPAddress.Parse("192.168.7.7"), (byte)7), (device.Record.IpAddressConfig, device.Record.HostBits));
+
+        // A write that the selected device (127.0.0.2, silent) leaves unanswered is not sent to the
+        // broadcast address, where this other device would take it.
+        byte[] other = Sample().ToPayload(IPAddress.Parse("10.9.9.9"), IPAddress.Parse("255.0.0.0"), IPAddress.Parse("10.0.0.1"));
+        Assert.False(await new LantronixXNetClient().SetRecordPayloadAsync(Lo, IPAddress.Parse("127.0.0.2"), Lo, LantronixXNetConstants.CmdSetConfig0, 0, other, 200, CancellationToken.None));
+        Assert.Equal(IPAddress.Parse("192.168.7.7"), device.Record.IpAddressConfig);
     }
 
     [Fact]
@@ -116,6 +122,11 @@ public class LantronixTests
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApplyStaticIpWireExactUnicastOnlyAsync(Lo, Lo, new byte[128], 0, 200, ct));
         Assert.Equal("No reply to E3 (expected D3) from selected device.", ex.Message);
         Assert.True(silent.Available > 0);
+
+        // The fallback to a subnet-directed broadcast address (loopback's) is sent, not refused.
+        IPAddress subnet = IPAddress.Parse("127.255.255.255");
+        Assert.Null(await client.GetRecordPayloadAsync(Lo, Lo, subnet, 0, LantronixXNetConstants.CmdGetConfig0, 200, ct));
+        Assert.Null(await service.ReadConfig0WithBroadcastFallbackAsync(Lo, Lo, subnet, 0, 200, ct));
     }
 
     [Fact]

@@ -65,6 +65,7 @@ public class TelnenoTests
         engine.PrimeMode((byte)mode);
 
         byte[] frame = SkipSeed(engine.BuildTxFrame(Payload));
+        byte[] empty = engine.BuildTxFrame(null);
         byte[] second = engine.BuildTxFrame(new byte[] { 0x07 });
 
         // The total length goes big-endian and in clear, its zero high byte escaped as 10 30.
@@ -72,10 +73,12 @@ public class TelnenoTests
         Assert.Equal(new byte[] { 0xAA, 0xAA, 0x10, 0x30, 0x03 }, second.Take(5));
 
         // A stray byte and a lone sync flag before the frame are skipped.
-        foreach (byte b in new byte[] { 0x55, 0xAA, 0x01 }.Concat(frame).Concat(second)) engine.FeedByte(b);
-        Assert.Equal(2, rx.Frames.Count);
+        // A frame of no payload comes back empty and the frame after it is kept.
+        foreach (byte b in new byte[] { 0x55, 0xAA, 0x01 }.Concat(frame).Concat(empty).Concat(second)) engine.FeedByte(b);
+        Assert.Equal(3, rx.Frames.Count);
         Assert.Equal(Payload, rx.Frames[0]);
-        Assert.Equal(new byte[] { 0x07 }, rx.Frames[1]);
+        Assert.Empty(rx.Frames[1]);
+        Assert.Equal(new byte[] { 0x07 }, rx.Frames[2]);
         Assert.Empty(rx.Plain);
     }
 

@@ -152,7 +152,7 @@ public class XmlTests
     }
 
     [Fact]
-    public void FormatXml_encrypts_track_data_readably_with_the_empty_guid()
+    public void FormatXml_encrypts_track_data_under_no_known_key()
     {
         const string ns = "http://tempuri.org/TerminalCommands.xsd";
         string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><M xmlns=\"" + ns + "\"><Tracks TrackNumber=\"2\" TrackData=\";4761=2212?5\"/><Track TrackData=\"T1\"/></M>";
@@ -162,9 +162,11 @@ public class XmlTests
         Assert.DoesNotContain("4761", formatted);
         var doc = new XmlDocument();
         doc.LoadXml(formatted);
+        Assert.Equal("2", doc.DocumentElement.ChildNodes[0].Attributes["TrackNumber"].Value);
+        // Neither the empty guid nor any other fixed key reads it.
         string secret = Guid.Empty.ToString();
-        Assert.Equal(";4761=2212?5", Utils.Decrypt(doc.DocumentElement.ChildNodes[0].Attributes["TrackData"].Value, secret));
-        Assert.Equal("T1", Utils.Decrypt(doc.DocumentElement.ChildNodes[1].Attributes["TrackData"].Value, secret));
+        Assert.NotEqual(";4761=2212?5", Utils.Decrypt(doc.DocumentElement.ChildNodes[0].Attributes["TrackData"].Value, secret));
+        Assert.NotEqual("T1", Utils.Decrypt(doc.DocumentElement.ChildNodes[1].Attributes["TrackData"].Value, secret));
         // Text that is not XML is handed back as it was.
         Assert.Equal("not <xml", Utils.FormatXml("not <xml"));
     }

@@ -68,13 +68,10 @@ namespace AlteRel.Lantronix
         {
             using var udp = new UdpClient(AddressFamily.InterNetwork);
 
-            // Only the limited broadcast address enables SO_BROADCAST; a subnet-directed broadcast
-            // address passed here leaves it off.
-            bool isBroadcast =
-                destIp.Equals(IPAddress.Broadcast) ||
-                destIp.Equals(new IPAddress(new byte[] { 255, 255, 255, 255 }));
-
-            udp.EnableBroadcast = isBroadcast;
+            // SO_BROADCAST is on for every send: a subnet-directed broadcast address, which the
+            // socket cannot tell from a unicast one, is refused without it, and a unicast send is
+            // not changed by it.
+            udp.EnableBroadcast = true;
             // Port 0 lets the OS pick an ephemeral source port; replies come back to it.
             udp.Client.Bind(new IPEndPoint(localIp, 0));
 
@@ -152,10 +149,11 @@ namespace AlteRel.Lantronix
             if (unicastOk)
                 return true;
 
-            // Step 2: directed broadcast fallback, but only accept ACK from the selected device
+            // Step 2: unicast once more, accepting the ACK from the selected device only. A write is
+            // never broadcast, since its payload names no device and every device would take it.
             return await SetRecordPayloadCoreAsync(
                 localIp,
-                broadcastIp,
+                deviceIp,
                 command,
                 headerFlag,
                 payload,
@@ -263,11 +261,8 @@ namespace AlteRel.Lantronix
 
             using var udp = new UdpClient(AddressFamily.InterNetwork);
 
-            bool isBroadcast =
-                destIp.Equals(IPAddress.Broadcast) ||
-                destIp.ToString() == "255.255.255.255";
-
-            udp.EnableBroadcast = isBroadcast;
+            // On for every send, as in GetRecordPayloadCoreAsync.
+            udp.EnableBroadcast = true;
             udp.Client.Bind(new IPEndPoint(localIp, 0));
 
             var dest = new IPEndPoint(destIp, LantronixXNetConstants.UdpPort);

@@ -254,7 +254,18 @@ namespace AlteRel.Telneno
                     if (!old.HasSaneCounts(MaxOldFramePayloadLength))
                         old.Reset();
                     else
+                    {
                         old.AllocPayload();
+
+                        // An empty inner payload completes the frame here; any trailing bytes the
+                        // total still counts are skipped below.
+                        if (old.DataCountRemaining == 0)
+                        {
+                            EmitFrame(old.GetPayloadCopy());
+                            if (old.TotalCountRemaining == 0)
+                                old.Reset();
+                        }
+                    }
                 }
 
                 return;
