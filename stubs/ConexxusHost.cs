@@ -133,7 +133,12 @@ public sealed class ConexxusHost : IDisposable
     /// Sends one frame to every connected terminal, header and text in one write. Returns how
     /// many terminals it went to.
     /// </summary>
-    public int Send(string xml)
+    public int Send(string xml) => SendRaw(Frame(xml));
+
+    /// <summary>
+    /// The 4-byte big-endian length and the text, one byte per character.
+    /// </summary>
+    public static byte[] Frame(string xml)
     {
         byte[] text = Encoding.Latin1.GetBytes(xml);
         var frame = new byte[4 + text.Length];
@@ -142,7 +147,15 @@ public sealed class ConexxusHost : IDisposable
         frame[2] = (byte)(text.Length >> 8);
         frame[3] = (byte)text.Length;
         Buffer.BlockCopy(text, 0, frame, 4, text.Length);
+        return frame;
+    }
 
+    /// <summary>
+    /// Writes the bytes as they are, in one write, to every connected terminal. Returns how many
+    /// terminals they went to.
+    /// </summary>
+    public int SendRaw(byte[] data)
+    {
         int sent = 0;
         lock (terminals)
         {
@@ -150,7 +163,7 @@ public sealed class ConexxusHost : IDisposable
             {
                 try
                 {
-                    terminal.Write(frame);
+                    terminal.Write(data);
                     sent++;
                 }
                 catch (IOException)

@@ -38,7 +38,16 @@ namespace PumpSimulator
 
         private void ListenForClients()
         {
-            tcpListener?.Start();
+            try
+            {
+                tcpListener?.Start();
+            }
+            catch (Exception e)
+            {
+                // A port already in use is logged, as the constructor logs its failures.
+                File.AppendAllText("configport.txt", e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
+                return;
+            }
 
             while (!stopping)
             {
@@ -51,6 +60,11 @@ namespace PumpSimulator
                 }
                 catch when (stopping)
                 {
+                    return;
+                }
+                catch (Exception e)
+                {
+                    File.AppendAllText("configport.txt", e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
                     return;
                 }
 
@@ -116,8 +130,15 @@ namespace PumpSimulator
             }
             catch (Exception e)
             {
-                // Also catches a failed ACK write.
-                File.AppendAllText("configport.txt", "EXCEPTION-> " + e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
+                // Also catches a failed ACK write. A log failure here is ignored too, so the client
+                // is still closed.
+                try
+                {
+                    File.AppendAllText("configport.txt", "EXCEPTION-> " + e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
+                }
+                catch
+                {
+                }
             }
 
             tcpClient.Close();

@@ -38,7 +38,16 @@ namespace PumpSimulator
 
         private void ListenForClients()
         {
-            tcpListener?.Start();
+            try
+            {
+                tcpListener?.Start();
+            }
+            catch (Exception e)
+            {
+                // A port already in use is logged, as the constructor logs its failures.
+                File.AppendAllText("P10002.txt", e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
+                return;
+            }
 
             while (!stopping)
             {
@@ -51,6 +60,11 @@ namespace PumpSimulator
                 }
                 catch when (stopping)
                 {
+                    return;
+                }
+                catch (Exception e)
+                {
+                    File.AppendAllText("P10002.txt", e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
                     return;
                 }
 
@@ -89,7 +103,15 @@ namespace PumpSimulator
                 // several log entries.
                 ASCIIEncoding encoder = new System.Text.ASCIIEncoding();
                 string result = encoder.GetString(message, 0, bytesRead).ToString();
-                File.AppendAllText("P10002.txt", "R-> " + result + " " + DateTime.Now.ToString() + Environment.NewLine);
+                // Log failures, such as another client's thread appending at the same moment, are
+                // ignored so they do not end the session.
+                try
+                {
+                    File.AppendAllText("P10002.txt", "R-> " + result + " " + DateTime.Now.ToString() + Environment.NewLine);
+                }
+                catch
+                {
+                }
             }
 
             tcpClient.Close();

@@ -82,13 +82,20 @@ namespace PumpSimulator
 
                 sp.Open();
 
+                string pending = string.Empty;
                 while (!stopping)
                 {
                     ManageLogFileSize();
 
-                    // ReadExisting does not wait for a full frame, so a frame split across reads
-                    // is parsed as two pieces and each piece gets a NAK.
-                    string receivedmessage = sp.ReadExisting();
+                    // ReadExisting does not wait for a full frame, so what arrives is gathered
+                    // across polls. Each complete frame is answered on its own and an incomplete one
+                    // waits for the next poll; what never completes is taken as it stands once a
+                    // poll brings nothing new.
+                    string received = sp.ReadExisting();
+                    pending += received;
+                    int frameend = SerialFrameEnd(pending);
+                    string receivedmessage = frameend > 0 ? pending.Substring(0, frameend) : received.Length == 0 ? pending : string.Empty;
+                    pending = pending.Substring(receivedmessage.Length);
 
                     if (receivedmessage.Length > 0)
                     {
@@ -113,8 +120,8 @@ namespace PumpSimulator
                         mainscreen?.sendTX(sendmessage);
                     }
 
-                    // Polls every 100 ms; bytes that arrive in between are handled together as one
-                    // message.
+                    // Polls every 100 ms; a second frame that arrived with this one is answered on
+                    // the next pass.
                     Thread.Sleep(100);
                 }
             }
@@ -122,6 +129,22 @@ namespace PumpSimulator
             {
                 Utils.LogMsg("DataPort-StartSerialClient", logfile, ex);
             }
+        }
+
+        /// <summary>
+        /// The length of text up to and including the check digit of its first complete frame: the
+        /// first ETX after STX whose next character is the check digit over STX..ETX, so an ETX
+        /// inside the text does not end it. 0 while no frame is complete.
+        /// </summary>
+        private int SerialFrameEnd(string text)
+        {
+            int stx = text.IndexOf(Convert.ToChar(2));
+            for (int etx = text.IndexOf(Convert.ToChar(3), stx + 1); stx >= 0 && etx >= 0 && etx + 1 < text.Length; etx = text.IndexOf(Convert.ToChar(3), etx + 1))
+            {
+                if (calculateCheckDigit(Encoding.ASCII.GetBytes(text.Substring(stx, etx - stx + 1))) == text[etx + 1])
+                    return etx + 2;
+            }
+            return 0;
         }
 
         private void ListenForClients()
@@ -132,7 +155,15 @@ namespace PumpSimulator
             }
             // Each accepted client gets its own thread, and they all share this instance's flags
             // and log file.
-            tcpListener.Start();
+            try
+            {
+                tcpListener.Start();
+            }
+            catch (Exception ex)
+            {
+                Utils.LogMsg("DataPort-ListenForClients", logfile, ex);
+                return;
+            }
 
             while (!stopping)
             {
@@ -143,6 +174,11 @@ namespace PumpSimulator
                 }
                 catch when (stopping)
                 {
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogMsg("DataPort-ListenForClients", logfile, ex);
                     break;
                 }
 
@@ -198,7 +234,15 @@ namespace PumpSimulator
                 byte[] sendbytes = ProcessMessage(receivedmessage);
                 string sendmessage = Encoding.ASCII.GetString(sendbytes);
 
-                clientStream.Write(sendbytes, 0, sendbytes.Length);
+                try
+                {
+                    clientStream.Write(sendbytes, 0, sendbytes.Length);
+                }
+                catch
+                {
+                    // The client went away before its reply; it is closed below.
+                    break;
+                }
 
                 try
                 {
@@ -728,9 +772,9 @@ namespace PumpSimulator
                                             case 'L':
                                                 // Formats with group separators, then strips them
                                                 // together with the decimal point to get an
-                                                // implied-decimal digit string. This depends on the
-                                                // current culture using '.' and ','.
-                                                string amt = d2.authorizedamount.ToString("N" + d2.amountdecimals.ToString()).Replace(".", "").Replace(",", "");
+                                                // implied-decimal digit string. The invariant
+                                                // culture gives the '.' and ',' stripped here.
+                                                string amt = d2.authorizedamount.ToString("N" + d2.amountdecimals.ToString(), System.Globalization.CultureInfo.InvariantCulture).Replace(".", "").Replace(",", "");
                                                 sendmessage = sendmessage + "L" + amt.PadLeft(6, '0'); continue;
                                         }
                                     }

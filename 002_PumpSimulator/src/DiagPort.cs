@@ -49,8 +49,16 @@ namespace PumpSimulator
         private void ListenForClients()
         {
             // The listener is started on this thread, so a failure to bind the port is raised
-            // here, outside the constructor's catch.
-            tcpListener?.Start();
+            // here, outside the constructor's catch, and is logged here the same way.
+            try
+            {
+                tcpListener?.Start();
+            }
+            catch (Exception ex)
+            {
+                File.AppendAllText("P10004.txt", ex.Message + " " + ex.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
+                return;
+            }
             while (!stopping)
             {
                 TcpClient client;
@@ -62,6 +70,11 @@ namespace PumpSimulator
                 }
                 catch when (stopping)
                 {
+                    return;
+                }
+                catch (Exception e)
+                {
+                    File.AppendAllText("P10004.txt", e.Message + " " + e.StackTrace + " " + DateTime.Now.ToString() + Environment.NewLine);
                     return;
                 }
 
@@ -106,7 +119,15 @@ namespace PumpSimulator
 
                 ASCIIEncoding encoder = new ASCIIEncoding();
                 string msg = encoder.GetString(message, 0, bytesRead).ToString();
-                File.AppendAllText("P10004.txt", "R-> " + msg + " " + DateTime.Now.ToString() + Environment.NewLine);
+                // Log failures, such as another client's thread appending at the same moment, are
+                // ignored so they do not end the session.
+                try
+                {
+                    File.AppendAllText("P10004.txt", "R-> " + msg + " " + DateTime.Now.ToString() + Environment.NewLine);
+                }
+                catch
+                {
+                }
 
             }
 

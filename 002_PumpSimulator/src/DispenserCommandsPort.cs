@@ -46,7 +46,16 @@ namespace PumpSimulator
         private void ListenForClients()
         {
             if (tcpListener == null) return;
-            tcpListener.Start();
+            try
+            {
+                tcpListener.Start();
+            }
+            catch (Exception ex)
+            {
+                // A port already in use is logged instead of ending the program.
+                Utils.LogMsg("DispenserCommandsPort", logfile, ex);
+                return;
+            }
             while (!stopping)
             {
                 TcpClient client;
@@ -58,6 +67,11 @@ namespace PumpSimulator
                 }
                 catch when (stopping)
                 {
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogMsg("DispenserCommandsPort", logfile, ex);
                     return;
                 }
 
@@ -114,7 +128,15 @@ namespace PumpSimulator
                 string x1 = Encoding.ASCII.GetString(x);
 
 
-                clientStream.Write(x, 0, x.Length);
+                try
+                {
+                    clientStream.Write(x, 0, x.Length);
+                }
+                catch
+                {
+                    // The client went away before its reply; it is closed below.
+                    break;
+                }
                 try
                 {
                     Utils.LogMsg("T-> " + x1, logfile);

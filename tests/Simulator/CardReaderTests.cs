@@ -69,10 +69,45 @@ public class CardReaderTests
         r.Host.Send(ReaderHarness.Command("<GetTerminalIdCommand SequenceNumber=\"12\"/>"));
         string reply = r.Next("GetTerminalIdResponse");
         Assert.Contains("<GetTerminalIdResponse TerminalId=\"4\" Success=\"true\" SequenceNumber=\"12\"/>", reply);
+        // A sequence number past 32767 is echoed too.
+        r.Host.Send(ReaderHarness.Command("<GetTerminalIdCommand SequenceNumber=\"40000\"/>"));
+        Assert.Contains("SequenceNumber=\"40000\"", r.Next("GetTerminalIdResponse"));
 
         r.W.Press("btnStartConexxus");
         Assert.Equal("Start Conexxus", r.W.Get<Button>("btnStartConexxus").Content);
         PumpUntil(() => r.Host.TerminalCount == 0);
+    }
+
+    [AvaloniaFact]
+    public void A_frame_that_comes_with_the_start_of_the_next_is_answered_and_so_is_the_next()
+    {
+        using var r = new ReaderHarness();
+        byte[] first = ConexxusHost.Frame(ReaderHarness.Command("<GetTerminalIdCommand SequenceNumber=\"30\"/>"));
+        byte[] second = ConexxusHost.Frame(ReaderHarness.Command("<GetTerminalIdCommand SequenceNumber=\"31\"/>"));
+
+        r.Host.SendRaw(first.Concat(second.Take(40)).ToArray());
+        Pump(200);
+        r.Host.SendRaw(second.Skip(40).ToArray());
+
+        Assert.Contains("SequenceNumber=\"30\"", r.Next("GetTerminalIdResponse"));
+        Assert.Contains("SequenceNumber=\"31\"", r.Next("GetTerminalIdResponse"));
+    }
+
+    [AvaloniaFact]
+    public void When_the_host_closes_the_connection_even_inside_a_frame_the_terminal_connects_again()
+    {
+        using var r = new ReaderHarness();
+        r.Host.SendRaw(ConexxusHost.Frame(ReaderHarness.Command("<GetTerminalIdCommand SequenceNumber=\"40\"/>")).Take(30).ToArray());
+        Pump(200);
+        r.Host.Dispose();
+
+        using var again = new ConexxusHost();
+        again.Start();
+        PumpUntil(() => again.TerminalCount == 1, 10000);
+        PumpUntil(() => again.Frames.Any(f => f.Contains("<Heartbeat/>")));
+        again.Send(ReaderHarness.Command("<GetTerminalIdCommand SequenceNumber=\"41\"/>"));
+        PumpUntil(() => again.Frames.Any(f => f.Contains("SequenceNumber=\"41\"")));
+        Assert.Equal("Stop Conexxus", r.W.Get<Button>("btnStartConexxus").Content);
     }
 
     [AvaloniaFact]

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO.Ports;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using PumpSimulator;
@@ -117,5 +119,46 @@ public class DataPortTests
         // Unhandled commands get no answer at all.
         Assert.Equal(string.Empty, Exchange(10001, Frame("G01"), 500));
         Assert.Equal(0m, sim.Dispenser(1).pricecash[0]);
+
+        // A controller gone before its reply is closed and the port goes on.
+        SendAndReset(10001, Frame("FE"));
+        Pump(300);
+        Assert.Equal(ACK, Data("Z"));
+    }
+
+    [AvaloniaFact]
+    public void The_serial_port_answers_each_frame_whether_split_across_polls_or_sent_together()
+    {
+        string dir = TestSupport.NewTempDir();
+        string simSide = Path.Combine(dir, "ttySIM"), posSide = Path.Combine(dir, "ttyPOS");
+        using Process socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={simSide} pty,raw,echo=0,link={posSide}"));
+        try
+        {
+            PumpUntil(() => File.Exists(simSide) && File.Exists(posSide));
+            using var sim = new Sim(port: simSide);
+            using var line = new SerialPort(posSide, 9600, Parity.None, 8, StopBits.One);
+            line.Open();
+            string replies = string.Empty;
+            void Expect(string reply) => PumpUntil(() => (replies += line.ReadExisting()) == reply);
+
+            // Byte by byte, 20 ms apart, so the frame arrives across several 100 ms polls.
+            foreach (byte b in Stubs.PosStandIn.Frame("J011 003000002900"))
+            {
+                line.Write(new[] { b }, 0, 1);
+                Thread.Sleep(20);
+            }
+            Expect(ACK);
+            Assert.Equal(3.000m, sim.Dispenser(1).pricecash[0]);
+
+            replies = string.Empty;
+            byte[] both = Stubs.PosStandIn.Frame("J021 003100002900").Concat(Stubs.PosStandIn.Frame("FE")).ToArray();
+            line.Write(both, 0, both.Length);
+            Expect(ACK + Reply("00" + Idle(16)));
+            Assert.Equal(3.100m, sim.Dispenser(2).pricecash[0]);
+        }
+        finally
+        {
+            socat.Kill();
+        }
     }
 }

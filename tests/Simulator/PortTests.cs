@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using AlteRel;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using PumpSimulator.Models;
@@ -40,6 +43,11 @@ public class CommandPortTests
         Assert.Equal(NAK, Command("X01"));
         Assert.Equal(NAK, Command("   "));
         Assert.Equal(string.Empty, Exchange(10005, "D17", 500));
+
+        // A client gone before its reply is closed and the port goes on.
+        SendAndReset(10005, "D01");
+        Pump(300);
+        Assert.Equal(ACK, Command("F02050"));
     }
 }
 
@@ -60,5 +68,26 @@ public class LoggingPortTests
         Assert.StartsWith("T-> ACK ", File.ReadAllLines("configport.txt")[1]);
         Assert.StartsWith("R-> CTL-2 ", File.ReadAllText("P10002.txt"));
         Assert.StartsWith("R-> DIAG-4 ", File.ReadAllText("P10004.txt"));
+    }
+
+    [AvaloniaFact]
+    public void Ports_already_in_use_are_logged_and_the_simulator_still_runs()
+    {
+        string[] logs = { "configport.txt", "P10002.txt", "P10004.txt", Path.Combine(Utils.LOG_DIRECTORY_NAME, "dataport.log"), Path.Combine(Utils.LOG_DIRECTORY_NAME, "dispcommands.log") };
+        foreach (string f in logs) File.Delete(f);
+        List<TcpListener> held = Ports.Select(p => new TcpListener(IPAddress.Any, p)).ToList();
+        held.ForEach(l => l.Start());
+        Sim sim = null;
+        try
+        {
+            sim = new Sim();
+            PumpUntil(() => logs.All(f => File.Exists(f) && File.ReadAllText(f).Contains("Address already in use")));
+            Assert.True(sim.Main.IsVisible);
+        }
+        finally
+        {
+            held.ForEach(l => l.Stop());
+            sim?.Dispose();
+        }
     }
 }

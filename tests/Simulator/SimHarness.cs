@@ -36,14 +36,14 @@ public sealed class Sim : IDisposable
     private readonly List<Window> opened = new();
     private readonly IDisposable openedHandler;
 
-    public Sim(int amountdp = 2, int volumedp = 3, int pricedp = 3, bool handleDown = true)
+    public Sim(int amountdp = 2, int volumedp = 3, int pricedp = 3, bool handleDown = true, string port = "Ethernet")
     {
         Program.handleDownAuthMode = handleDown;
-        File.WriteAllText(ConfigFile, $"<CONFIG><PORT>Ethernet</PORT><AMOUNTDP>{amountdp}</AMOUNTDP><VOLUMEDP>{volumedp}</VOLUMEDP><PRICEDP>{pricedp}</PRICEDP></CONFIG>");
+        File.WriteAllText(ConfigFile, $"<CONFIG><PORT>{port}</PORT><AMOUNTDP>{amountdp}</AMOUNTDP><VOLUMEDP>{volumedp}</VOLUMEDP><PRICEDP>{pricedp}</PRICEDP></CONFIG>");
         openedHandler = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), OnOpened);
         Main = new MainWindow { DataContext = new MainWindowViewModel() };
         Main.Show();
-        PumpUntil(() => Main.dispensers.Count == 16 && Accepts(10001) && Accepts(10005), 15000);
+        PumpUntil(() => Main.dispensers.Count == 16 && (port != "Ethernet" || Accepts(10001)) && Accepts(10005), 15000);
     }
 
     private void OnOpened(object sender, RoutedEventArgs e)
@@ -139,6 +139,18 @@ public sealed class Sim : IDisposable
         client.Connect(IPAddress.Loopback, port);
         return Transfer(client, raw, waitMs);
     }));
+
+    /// <summary>
+    /// Sends raw text on a new connection and resets it at once, as a host that goes away before
+    /// the reply.
+    /// </summary>
+    public static void SendAndReset(int port, string raw)
+    {
+        using var client = new TcpClient();
+        client.Connect(IPAddress.Loopback, port);
+        client.Client.Send(Encoding.ASCII.GetBytes(raw));
+        client.LingerState = new LingerOption(true, 0);
+    }
 
     private static string Transfer(TcpClient client, string raw, int waitMs)
     {

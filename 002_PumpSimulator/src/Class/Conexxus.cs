@@ -33,6 +33,11 @@ namespace PumpSimulator.Class
         /// </summary>
         Queue<String> messagequeue = new Queue<string>();
 
+        /// <summary>
+        /// Bytes of a frame whose rest has not arrived yet. They go in front of the next read.
+        /// </summary>
+        byte[] recvPending = new byte[0];
+
         TcpClient tcpClient;
         SslStream sslStream;
         Stream stream;
@@ -110,6 +115,7 @@ namespace PumpSimulator.Class
             CardPosition = "Unknown";
             EMVModuleState = "Unknown";
             CurrentTransactionBrand = CardBrands.Visa;
+            recvPending = new byte[0];
         }
 
         /// <summary>
@@ -371,10 +377,20 @@ namespace PumpSimulator.Class
             return returnBytes;
         }
 
+        /// <summary>
+        /// When the host closes the connection while the reader is still enabled, the old
+        /// connection is released and the startup loop connects again.
+        /// </summary>
         void ReceiveThreadFunc()
         {
             while (IsConnected)
                 ReceiveMessage();
+
+            if (isEnabled)
+            {
+                Disable();
+                Enable();
+            }
         }
 
         /// <summary>
@@ -412,13 +428,23 @@ namespace PumpSimulator.Class
                 }
                 UnlockIO();
 
-                // A read of 5 bytes or fewer is dropped whole. At least the 4-byte length header
-                // plus some payload must be present before the header is decoded.
-                if (rxlen > 5)
+                // A read of 0 bytes means the host closed the connection.
+                if (rxlen == 0)
                 {
-                    recvSoFar += rxlen;
-                    recv = new byte[rxlen];
-                    Array.Copy(b, recv, rxlen);
+                    IsConnected = false;
+                    return;
+                }
+
+                // The bytes kept from the last read go first. At least the 4-byte length header
+                // plus some payload must be present before the header is decoded; until then the
+                // bytes are kept for the next read.
+                recvSoFar = recvPending.Length + rxlen;
+                recv = new byte[recvSoFar];
+                Array.Copy(recvPending, recv, recvPending.Length);
+                Array.Copy(b, 0, recv, recvPending.Length, rxlen);
+                recvPending = recv;
+                if (recvSoFar > 5)
+                {
                     // The first 4 bytes give the payload length in bytes. Example: 00 00 00 64
                     // means 100 payload bytes.
                     int ExpectedLength = Convert.ToInt32(ByteArrayToHexString(recv).Substring(0, 8), 16);
@@ -426,7 +452,7 @@ namespace PumpSimulator.Class
                     // header) reach the declared length. Example: the header says 100 and the
                     // first read returned 60 bytes, so 56 payload bytes are in hand and another
                     // read follows. A single read may also hold more than one frame;
-                    // EnqueueReceivedData splits those.
+                    // EnqueueReceivedData splits those and keeps the start of a last, unfinished one.
                     while (ExpectedLength > (recvSoFar - 4))
                     {
                         byte[] recvtmp = recv;
@@ -446,6 +472,11 @@ namespace PumpSimulator.Class
                             throw;
                         }
                         UnlockIO();
+                        if (rxlen == 0)
+                        {
+                            IsConnected = false;
+                            return;
+                        }
                         recvSoFar += rxlen;
                         // The buffer is rebuilt at the new total size. The old bytes are copied in
                         // first, and the new read's bytes are placed after them.
@@ -454,6 +485,8 @@ namespace PumpSimulator.Class
                         int tmp1 = 0;
                         for (int i = recvtmp.Length; i < recvSoFar; i++)
                             recv[i] = b[tmp1++];
+                        // Kept, should the next read time out before the frame is whole.
+                        recvPending = recv;
                     }
                     Queue<String> returnedqueue = EnqueueReceivedData(recv);
                     while (returnedqueue.Count > 0)
@@ -491,12 +524,13 @@ namespace PumpSimulator.Class
         /// <summary>
         /// Splits a buffer that may hold several frames back to back into decoded strings. Each
         /// frame is 8 hex digits of length plus length*2 hex digits of payload. Example:
-        /// "00000002414200000001" + "43" yields "AB" and then "C". A truncated last frame makes
-        /// Substring throw; frames already decoded are still returned.
+        /// "00000002414200000001" + "43" yields "AB" and then "C". A truncated last frame is kept
+        /// in recvPending for the next read; frames already decoded are returned.
         /// </summary>
         Queue<String> EnqueueReceivedData(byte[] message)
         {
             Queue<String> outputqueue = new Queue<string>();
+            recvPending = new byte[0];
             try
             {
                 String recvmsg = ByteArrayToHexString(message);
@@ -504,6 +538,8 @@ namespace PumpSimulator.Class
                 {
                     int currentpos = 8;
                     int length = Convert.ToInt32(recvmsg.Substring(0, 8), 16);
+                    if (recvmsg.Length < currentpos + (length * 2))
+                        break;
                     // This value is read from the stream but not used afterwards.
                     String currentSQ = recvmsg.Substring(8, 6);
                     String payload = recvmsg.Substring(currentpos, (length * 2));
@@ -512,6 +548,7 @@ namespace PumpSimulator.Class
                     String finalmsg = HexStringToCharString(payload);
                     outputqueue.Enqueue(finalmsg);
                 }
+                recvPending = ConvertHexStringToByteArray(recvmsg);
             }
             catch (Exception) { }
 
@@ -535,7 +572,7 @@ namespace PumpSimulator.Class
         /// <summary>
         /// Turns one incoming XML terminal message into the response text to send back. It returns
         /// "IGNORE" for a heartbeat, for unparsable XML, for a missing TerminalMessage root, and
-        /// for unknown commands. Any exception, including a SequenceNumber outside the Int16 range,
+        /// for unknown commands. Any exception, including a SequenceNumber outside the Int32 range,
         /// is swallowed. In that case whatever response was built so far is returned.
         /// </summary>
         String ProcessMessage(String xmlmessage)
@@ -578,7 +615,7 @@ namespace PumpSimulator.Class
                                 {
                                     if (b.Attributes["SequenceNumber"] != null)
                                     {
-                                        rxsq = Convert.ToInt16(b.Attributes["SequenceNumber"].Value);
+                                        rxsq = Convert.ToInt32(b.Attributes["SequenceNumber"].Value);
                                     }
                                     else if (b.HasChildNodes)
                                     {
@@ -586,7 +623,7 @@ namespace PumpSimulator.Class
                                         {
                                             if (c.Attributes["SequenceNumber"] != null)
                                             {
-                                                rxsq = Convert.ToInt16(c.Attributes["SequenceNumber"].Value);
+                                                rxsq = Convert.ToInt32(c.Attributes["SequenceNumber"].Value);
                                                 break;
                                             }
                                         }
@@ -741,8 +778,8 @@ namespace PumpSimulator.Class
                                                 // Valid PromptId values are 1 to MAX_DISPLAY_PROMPTS
                                                 // and map to array slot Id-1. A missing, non-numeric
                                                 // or out-of-range Id reports Success true with empty
-                                                // text. The prompt text is inserted into the
-                                                // attribute without escaping.
+                                                // text. The prompt text is escaped for the
+                                                // attribute.
                                                 case "GetPromptDetailsCommand":
                                                     {
                                                         int Id = 0;
@@ -765,7 +802,7 @@ namespace PumpSimulator.Class
                                                         "<PromptDetails PromptId=\"{2}\" PromptText=\"{3}\"/>" +
                                                         "</GetPromptDetailsResponse></DisplayResponse>" +
                                                         "</TerminalResponse></TerminalMessage>",
-                                                        TerminalID.ToString(), rxsq.ToString(), Id.ToString(), PromptText);
+                                                        TerminalID.ToString(), rxsq.ToString(), Id.ToString(), Utils.XmlEscape(PromptText));
                                                     }
                                                     break;
                                                 // Only the first PromptDetails child is used. The
@@ -1245,15 +1282,15 @@ namespace PumpSimulator.Class
 
 
         /// <summary>
-        /// Stores a prompt in slot ID-1. IDs 1 to MAX_DISPLAY_PROMPTS-1 are accepted; 0, negative
-        /// values and MAX_DISPLAY_PROMPTS itself return false and leave the array unchanged.
+        /// Stores a prompt in slot ID-1. IDs 1 to MAX_DISPLAY_PROMPTS are accepted; 0, negative
+        /// values and larger ones return false and leave the array unchanged.
         /// </summary>
         public bool SetDisplayPrompt(int ID, String msg)
         {
             // Since we have set up the string array to 256 entries we can just insert at ID - 1
             if (ID <= 0)
                 return false;
-            if (ID >= MAX_DISPLAY_PROMPTS)
+            if (ID > MAX_DISPLAY_PROMPTS)
                 return false;
             DisplayPrompts[ID - 1] = msg;
             return true;
