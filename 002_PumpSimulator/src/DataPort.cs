@@ -326,7 +326,7 @@ namespace PumpSimulator
                         case '!': //Host “Dispenser authorize” message.
                             if (msgonly.Length < 2)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                             }
                             else
                             {
@@ -338,7 +338,7 @@ namespace PumpSimulator
                                         // then 10-digit amount and 10-digit volume fields.
                                         if (msgonly.Length < 28)
                                         {
-                                            sendmessage = Convert.ToChar(21).ToString();
+                                            sendmessage = Utils.NAK;
                                             break;
                                         }
 
@@ -376,14 +376,14 @@ namespace PumpSimulator
 
                                         if (mainscreen == null)
                                         {
-                                            sendmessage = Convert.ToChar(21).ToString();
+                                            sendmessage = Utils.NAK;
                                             break;
                                         }
 
                                         Dispenser? d = mainscreen.dispensers.FirstOrDefault(d => d.dispenserid == dispenserid);
                                         if (d == null)
                                         {
-                                            sendmessage = Convert.ToChar(21).ToString();
+                                            sendmessage = Utils.NAK;
                                             break;
                                         }
                                         else
@@ -396,11 +396,11 @@ namespace PumpSimulator
                                             d.volumedecimals = Program.volumeDecimalPlaces;
                                             d.pricedecimals = Program.priceDecimalPlaces;
 
-                                            sendmessage = d.AuthDispenser(maxamt, maxvol, requestedpricetier, transactionmop, hasExtended, populationmodeenabled, populationmode, unattended) ? Convert.ToChar(6).ToString() : Convert.ToChar(21).ToString();
+                                            sendmessage = d.AuthDispenser(maxamt, maxvol, requestedpricetier, transactionmop, hasExtended, populationmodeenabled, populationmode, unattended) ? Utils.ACK : Utils.NAK;
                                             break;
                                         }
                                     default:
-                                        sendmessage = Convert.ToChar(21).ToString();
+                                        sendmessage = Utils.NAK;
                                         break;
                                 }
                             }
@@ -415,7 +415,7 @@ namespace PumpSimulator
 
                             if (msgonly.Length < 5)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -428,7 +428,7 @@ namespace PumpSimulator
 
                             if (msgonly.Length <= controlPos)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -451,7 +451,7 @@ namespace PumpSimulator
                             {
                                 if (!TryReadHexByte(msgonly, controlPos + 1, out prepayFlags))
                                 {
-                                    sendmessage = Convert.ToChar(21).ToString();
+                                    sendmessage = Utils.NAK;
                                     break;
                                 }
 
@@ -468,7 +468,7 @@ namespace PumpSimulator
                                     // instead of 2.
                                     if (!TryReadHexByte(msgonly, controlPos + 3, out byte popmode))
                                     {
-                                        sendmessage = Convert.ToChar(21).ToString();
+                                        sendmessage = Utils.NAK;
                                         break;
                                     }
 
@@ -531,7 +531,7 @@ namespace PumpSimulator
 
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -549,7 +549,7 @@ namespace PumpSimulator
                             }
                             if (d1 == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -570,13 +570,13 @@ namespace PumpSimulator
                                 }
                                 else
                                 {
-                                    sendmessage = Convert.ToChar(21).ToString();
+                                    sendmessage = Utils.NAK;
                                     break;
                                 }
                             }
                             else if (msgonly.Length - dataStart < loadDigits * 2)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -615,7 +615,7 @@ namespace PumpSimulator
                                 {
                                     if ((mask & (1 << (nozzle - 1))) == 0)
                                     {
-                                        sendmessage = Convert.ToChar(21).ToString();
+                                        sendmessage = Utils.NAK;
                                         break;
                                     }
                                 }
@@ -626,7 +626,7 @@ namespace PumpSimulator
                             // 0.
                             bool requireNozzle = (!populationmodeenabled && requestedHoseITEM == 0 && !pricetieronly) || (populationmodeenabled && prepayArg == 0);
 
-                            sendmessage = d1.AuthDispenser(maxamt, maxvol, nozzle, prepayArg, populationmodeenabled, pricetieronly, pricetier, requireNozzle) ? Convert.ToChar(6).ToString() : Convert.ToChar(21).ToString();
+                            sendmessage = d1.AuthDispenser(maxamt, maxvol, nozzle, prepayArg, populationmodeenabled, pricetieronly, pricetier, requireNozzle) ? Utils.ACK : Utils.NAK;
                             break;
 
                         case 'B':   //“status request” message
@@ -634,7 +634,7 @@ namespace PumpSimulator
                             Dispenser? d2 = null;
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
                             else
@@ -651,7 +651,7 @@ namespace PumpSimulator
                                 }
                                 if (d2 == null)
                                 {
-                                    sendmessage = Convert.ToChar(21).ToString();
+                                    sendmessage = Utils.NAK;
                                     break;
                                 }
 
@@ -667,7 +667,7 @@ namespace PumpSimulator
                                     d2.currenttransactionprice = 0;
                                     d2.multihoselock = false;
                                     d2.multihosemask = 0;
-                                    sendmessage = Convert.ToChar(6).ToString();
+                                    sendmessage = Utils.ACK;
                                     break;
 
                                 }
@@ -676,9 +676,9 @@ namespace PumpSimulator
                                     // Reply fields use 6 digits with implied decimals. Example:
                                     // 12.34 at 2 decimals becomes "001234"; a larger value gives a
                                     // longer field.
-                                    decimal amt0 = Convert.ToDecimal(d2.currentamount * (decimal)Math.Pow(10, d2.amountdecimals));
+                                    decimal amt0 = d2.currentamount * (decimal)Math.Pow(10, d2.amountdecimals);
                                     string amt = amt0.ToString("000000");
-                                    decimal vol0 = Convert.ToDecimal(d2.currentvolume * (decimal)Math.Pow(10, d2.volumedecimals));
+                                    decimal vol0 = d2.currentvolume * (decimal)Math.Pow(10, d2.volumedecimals);
                                     string vol = vol0.ToString("000000");
 
                                     nozzle = d2.currenttransactionhose;
@@ -790,7 +790,7 @@ namespace PumpSimulator
                             d2 = null;
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -805,16 +805,16 @@ namespace PumpSimulator
                             {
                                 if (d2.StopDispenser())
                                 {
-                                    sendmessage = Convert.ToChar(6).ToString();
+                                    sendmessage = Utils.ACK;
                                 }
                                 else
                                 {
-                                    sendmessage = Convert.ToChar(21).ToString();
+                                    sendmessage = Utils.NAK;
                                 }
                             }
                             else
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                             }
 
                             break;
@@ -824,7 +824,7 @@ namespace PumpSimulator
                             d2 = null;
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -839,23 +839,23 @@ namespace PumpSimulator
                             {
                                 if(d2.ResumeDispenser())
                                 {
-                                    sendmessage = Convert.ToChar(6).ToString();
+                                    sendmessage = Utils.ACK;
                                 }
                                 else
                                 {
-                                    sendmessage = Convert.ToChar(21).ToString();
+                                    sendmessage = Utils.NAK;
                                 }
                                 
                             }
                             else
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                             }
 
                             break;
 
                         case 'E':   //“Everything off” message
-                            sendmessage = Convert.ToChar(6).ToString();
+                            sendmessage = Utils.ACK;
                             break;
 
                         case 'F':   //“Default status” message
@@ -928,7 +928,7 @@ namespace PumpSimulator
                             break;
 
                         case 'H':   //“Miscellaneous” messag
-                            sendmessage = Convert.ToChar(6).ToString();
+                            sendmessage = Utils.ACK;
                             break;
 
                         case 'I':   //“Request totals for hose” message
@@ -947,7 +947,7 @@ namespace PumpSimulator
                             d2 = null;
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -964,13 +964,13 @@ namespace PumpSimulator
                                 // Totals are indexed by hose - 1, so this relies on the totals
                                 // arrays having an entry for each hose asked for; a short array
                                 // throws and ends in a NAK.
-                                decimal volumetotals0 = Convert.ToDecimal(d2.totalvolumedispensed[hoseid - 1] * (decimal)Math.Pow(10, d2.volumedecimals));
+                                decimal volumetotals0 = d2.totalvolumedispensed[hoseid - 1] * (decimal)Math.Pow(10, d2.volumedecimals);
                                 string volumetotals =volumetotals0.ToString("0000000000");
 
-                                decimal creditsales0 = Convert.ToDecimal(d2.totalcreditsales[hoseid - 1] * (decimal)Math.Pow(10, d2.amountdecimals));
+                                decimal creditsales0 = d2.totalcreditsales[hoseid - 1] * (decimal)Math.Pow(10, d2.amountdecimals);
                                 string creditsales = creditsales0.ToString("0000000000");
 
-                                decimal cashsales0 = Convert.ToDecimal(d2.totalcashsales[hoseid - 1] * (decimal)Math.Pow(10, d2.amountdecimals));
+                                decimal cashsales0 = d2.totalcashsales[hoseid - 1] * (decimal)Math.Pow(10, d2.amountdecimals);
                                 string cashsales = cashsales0.ToString("0000000000");
 
                                 sendmessage = d2.dispenserid.ToString("00")+hoseid.ToString()+"3"+ volumetotals + creditsales+cashsales;
@@ -978,7 +978,7 @@ namespace PumpSimulator
                             }
                             else
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                             }
                             break;
 
@@ -996,7 +996,7 @@ namespace PumpSimulator
                             d2 = null;
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
 
@@ -1009,7 +1009,7 @@ namespace PumpSimulator
                             }
                             if (d2 == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
                             else
@@ -1024,7 +1024,7 @@ namespace PumpSimulator
 
                                 d2.SetPrice(newamount, newvolume, hoseid);
 
-                                sendmessage = Convert.ToChar(6).ToString();
+                                sendmessage = Utils.ACK;
                             }
 
                             break;
@@ -1036,13 +1036,13 @@ namespace PumpSimulator
                             break;
 
                         case 'M':   //“clear configuration” message
-                            sendmessage = Convert.ToChar(6).ToString();
+                            sendmessage = Utils.ACK;
                             break;
 
                         case 'N':   //Host “Dispenser deauthorize” message.
                             if (mainscreen == null)
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                                 break;
                             }
                             dispenserid = Utils.ParseInt(msgonly.Substring(1, 2));
@@ -1056,25 +1056,25 @@ namespace PumpSimulator
                                 d2.multihosemask = 0;
                                 d2.currenttransactionhose = 0;
                                 d2.selectedhose = 0;
-                                sendmessage = Convert.ToChar(6).ToString();
+                                sendmessage = Utils.ACK;
                             }
                             else
                             {
-                                sendmessage = Convert.ToChar(21).ToString();
+                                sendmessage = Utils.NAK;
                             }
 
                             break;
 
                         case 'R':   //Information request” message.
-                            sendmessage = Convert.ToChar(21).ToString();
+                            sendmessage = Utils.NAK;
                             break;
 
                         case 'T':   //Test mode” messag
-                            sendmessage = Convert.ToChar(6).ToString();
+                            sendmessage = Utils.ACK;
                             break;
 
                         case 'Z':   //System revision
-                            sendmessage = Convert.ToChar(6).ToString();
+                            sendmessage = Utils.ACK;
                             break;
 
                         case 'O':   //"Read real time clock" message.
@@ -1209,7 +1209,7 @@ namespace PumpSimulator
             message = Convert.ToChar(2) + message + Convert.ToChar(3);
             byte checkdigit = calculateCheckDigit(Encoding.ASCII.GetBytes(message));
             message = message + Convert.ToChar(checkdigit);
-            message = Convert.ToChar(6) + message;
+            message = Utils.ACK + message;
 
             // When the check digit comes out as 16 (0x10), a literal "1" is added after it.
             if(checkdigit == 16)

@@ -219,11 +219,11 @@ namespace PumpSimulator
                 {
                     // ACK (0x06) when a dispenser with that id was found and updated, NAK (0x15)
                     // otherwise.
-                    x = Convert.ToChar(0x06).ToString();
+                    x = Utils.ACK;
                 }
                 else
                 {
-                    x = Convert.ToChar(0x15).ToString();
+                    x = Utils.NAK;
                 }
 
                 return Encoding.ASCII.GetBytes(x);

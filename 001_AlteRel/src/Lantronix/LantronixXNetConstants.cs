@@ -19,7 +19,7 @@ namespace AlteRel.Lantronix
         public static byte GetExpectedAckOverride(byte command)
         {
             // FD is the one command whose acknowledgement is FB rather than the nibble pattern.
-            if (command == 0xFD) return 0xFB; // group write/apply -> FB host ACK
+            if (command == CmdApplyConfig0) return 0xFB; // group write/apply -> FB host ACK
             return GetExpectedAck(command);
         }
 

@@ -181,7 +181,7 @@ namespace AlteRel.Lantronix
                 localIp,
                 deviceIp,
                 headerFlag,
-                0xFD,
+                LantronixXNetConstants.CmdApplyConfig0,
                 config0Payload,
                 0xFB,
                 timeoutMs,
