@@ -253,7 +253,7 @@ namespace AlteRel
 
         public static string GetGitHash()
         {
-            return "1db7c217d3fcc477bf9a5f326579217c02915c29";
+            return GitInfo.CommitHash;
         }
 
         // ======== Per-file locks keyed by full path ========

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         this.Loaded += MainWindow_Loaded;
         this.Closed += MainWindow_Closed;
 
-        this.Title += " GIT:1db7c217d3fcc477bf9a5f326579217c02915c29";
+        this.Title += " GIT:" + GitInfo.CommitHash;
         this.Title += (" Version: " + General.version);
 
         // Captured here because the constructor runs on the UI thread. The send methods post to it
