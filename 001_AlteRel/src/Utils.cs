@@ -1545,13 +1545,13 @@ namespace AlteRel
                 // [32 bytes of Salt] + [16 bytes of IV] + [n bytes of CipherText]
                 var cipherTextBytesWithSaltAndIv = Convert.FromBase64String(cipherText);
                 // Get the saltbytes by extracting the first 32 bytes from the supplied cipherText bytes.
-                var saltBytes = cipherTextBytesWithSaltAndIv.Take(256 / 8).ToArray();
+                var saltBytes = cipherTextBytesWithSaltAndIv.Take(Keysize / 8).ToArray();
                 // Get the IV bytes by extracting the next 16 bytes from the supplied cipherText bytes.
-                var ivStringBytes = cipherTextBytesWithSaltAndIv.Skip(256 / 8).Take(128 / 8).ToArray();
+                var ivStringBytes = cipherTextBytesWithSaltAndIv.Skip(Keysize / 8).Take(IVsize / 8).ToArray();
                 // Get the actual cipher text bytes by removing the first 48 bytes from the cipherText string.
                 var cipherTextBytes = cipherTextBytesWithSaltAndIv
-                    .Skip((256 / 8) + (128 / 8))
-                    .Take(cipherTextBytesWithSaltAndIv.Length - ((256 / 8) + (128 / 8)))
+                    .Skip((Keysize / 8) + (IVsize / 8))
+                    .Take(cipherTextBytesWithSaltAndIv.Length - ((Keysize / 8) + (IVsize / 8)))
                     .ToArray();
 
                 var hashName = HashAlgorithmName.SHA512;
